@@ -166,6 +166,7 @@ namespace DRARONIX.Util {
 			for (byte rec = 0x01; rec <= no_of_tag_records; rec++) {
 
 				DL_STATUS status;
+				Array.Clear (lastTagRecordType, 0, lastTagRecordType.Length);
 				fixed (byte* typePtr = lastTagRecordType, idPtr = lastTagRecordID, payloadPtr = lastTagRecordPayload) {
 					status = uFCoder.read_ndef_record (device.hnd, (byte)CARD_STANDARD.ISO14443_3, rec,
 						&tnf, typePtr, &cardType, idPtr, &idLength,
@@ -191,7 +192,7 @@ namespace DRARONIX.Util {
 					//RecordType is UriRecord --> Uri Record = 0x55 U
 					if (lastTagRecordType [0] == 0x55) {
 						NdefUriRecord record = new NdefUriRecord ();
-						record.Uri = Encoding.UTF8.GetString (lastTagRecordPayload, 0, (int)last_len);
+						record.Payload = lastTagRecordPayload.Take ((int)last_len).ToArray ();
 						record.Id = lastTagRecordID;
 						tagRecords.Add (record);
 						continue;
@@ -262,6 +263,34 @@ namespace DRARONIX.Util {
 			}				
 
 			return tagRecords;
+		}
+
+		/// <summary>
+		/// Gets the number of NDEF records on the tag, 0 when the reader fails
+		/// </summary>
+		/// <returns>The record count.</returns>
+		/// <param name="device">NfcDeviceUfr</param>
+		internal unsafe int GetRecordCount (NfcDeviceUfr device)
+		{
+			byte messageCount, recordCount, badMessageCount, badRecordCount, emptyMessageCount;
+			DL_STATUS status = uFCoder.get_ndef_record_count (device.hnd, &messageCount, &recordCount,
+				&badMessageCount, &badRecordCount, &emptyMessageCount);
+			if (status != DL_STATUS.UFR_OK) {
+				return 0;
+			}
+			return recordCount;
+		}
+
+		/// <summary>
+		/// Formats the tag for NDEF, its records are erased
+		/// </summary>
+		/// <param name="reader">NfcDeviceUfr.</param>
+		internal void FormattingTag (NfcDeviceUfr reader)
+		{
+			DL_STATUS status = uFCoder.ndef_card_initialization (reader.hnd);
+			if (status != DL_STATUS.UFR_OK) {
+				throw new NfcWritingException ("Error while formatting tag: " + status.ToString ());
+			}
 		}
 
 		/// <summary>
