@@ -50,6 +50,7 @@ namespace DRARONIX
         {
             ufrUtil = new UfrUtil();
             monitoring = new BackgroundWorker();
+            monitoring.WorkerSupportsCancellation = true;
             monitoring.DoWork += monitoring_DoWork;
         }
 
