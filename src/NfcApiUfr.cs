@@ -478,9 +478,8 @@ namespace DRARONIX
         {
             try
             {
-                // Neither the device nor the tag is passed to the writer; they appear only in the
-                // error event.
-                ufrUtil.WriteWiFiTag();
+                // The tag is not passed to the writer; it appears only in the error event.
+                ufrUtil.WriteWiFiTag((NfcDeviceUfr)device);
             }
             catch (NfcWritingException e)
             {

@@ -1497,15 +1497,22 @@ namespace DRARONIX.Util {
 		/// <summary>
 		/// Writes the WiFi Tag.
 		/// </summary>
-		public void WriteWiFiTag ()
+		/// <param name="reader">NfcDeviceUfr.</param>
+		public void WriteWiFiTag (NfcDeviceUfr reader)
 		{
 			byte[] recBuf = new byte[256];
-			Array.Copy (new byte[] { 0x00, 0x00, 0xD1, 0x01, 0x7A, 0x55, 0x00 },
-				recBuf, 7);
 			String text = "DPP:I:SN=4774LH2b4044;M:010203040506; V:2;K:MDkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDIgADURzxmttZoIRIPWGoQMV00XHWCAQIhXruVWOz0NjlkIA=;;";
+			Array.Copy (new byte[] { 0x00, (byte)(text.Length + 5), 0xD1, 0x01, (byte)(text.Length + 1), 0x55, 0x00 },
+				recBuf, 7);
 			// The copy length is the character count, which equals the byte count only for ASCII
 			// text.
 			Array.Copy (Encoding.UTF8.GetBytes (text), 0, recBuf, 7, text.Length);
+			ushort errCode = 0;
+			DL_STATUS status = uFCoder.LinearWrite_PK (reader.hnd, recBuf, 0, (ushort)(text.Length + 7), ref errCode,
+				(byte)DNA_OPERATION_MODE.DEFAULT_MODE, KeysFromStringToByteArray (defaultMasterKey));
+			if (status != DL_STATUS.UFR_OK) {
+				throw new NfcWritingException ("Error while writing WiFi tag " + status.ToString ());
+			}
 		}
 
 		/// <summary>
