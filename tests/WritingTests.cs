@@ -15,6 +15,11 @@ namespace DRARONIX.Tests
             return new TagUfr { NdefRecords = records.ToList() };
         }
 
+        private static NdefRecord Mime(string text)
+        {
+            return new NdefRecord { TypeNameFormat = NdefRecord.TypeNameFormatType.Mime, Type = Encoding.UTF8.GetBytes("text/plain"), Payload = Encoding.UTF8.GetBytes(text) };
+        }
+
         private static string Plaintext(NdefRecord record)
         {
             return record is NdefUriRecord ? NdefUtil.GetUrlAsString(record)
@@ -34,7 +39,7 @@ namespace DRARONIX.Tests
             Api.WriteTag(Devices[0], TagWith(new NdefTextRecord { Text = "Old" }));
             var records = new[] { new NdefUriRecord { Uri = "https://example.com/a" }, new NdefTextRecord { Text = "Hello" },
                 new NdefVcardRecordBase { Payload = Encoding.UTF8.GetBytes("BEGIN:VCARD\nFN:Ann\nEND:VCARD") },
-                new NdefRecord { TypeNameFormat = NdefRecord.TypeNameFormatType.Mime, Type = Encoding.UTF8.GetBytes("text/plain"), Payload = Encoding.UTF8.GetBytes("plain") } };
+                Mime("plain") };
 
             Assert.True(Api.WriteTag(Devices[0], TagWith(records)));
 
@@ -60,12 +65,17 @@ namespace DRARONIX.Tests
             var (reader, tag) = MonitorNano();
 
             Assert.True(Api.WriteTag(Devices[0], TagWith(new NdefUriRecord { Uri = "https://example.com/?id={uid}&x=1" },
-                new NdefUriRecord { Uri = "https://www.example.com/c/{cnt}/x" }, new NdefTextRecord { Text = "Tag {uidxcnt} end" })));
+                new NdefUriRecord { Uri = "https://www.example.com/c/{cnt}/x" }, new NdefTextRecord { Text = "Tag {uidxcnt} end" },
+                new NdefTextRecord { Text = "Visit https://shop.test now, code {uid} ok" },
+                new NdefVcardRecordBase { Payload = Encoding.UTF8.GetBytes("BEGIN:VCARD\nNOTE:{uid}\nEND:VCARD") },
+                Mime("id={uid};"), Mime("{uid}"), new NdefUriRecord { Uri = "https://a.test/?r=http://b.test&id={uid}" })));
 
             var read = Plaintexts(ReadBack(reader).NdefRecords).ToList();
             var counter = tag.Counter.ToString("X6");
             Assert.Equal(new[] { "https://example.com/?id=04A21F3C5D6E80&x=1", $"https://www.example.com/c/{counter}/x",
-                $"Tag 04A21F3C5D6E80x{counter} end" }, read);
+                $"Tag 04A21F3C5D6E80x{counter} end", "Visit https://shop.test now, code 04A21F3C5D6E80 ok",
+                "text/x-vCard:BEGIN:VCARD\nNOTE:04A21F3C5D6E80\nEND:VCARD", "text/plain:id=04A21F3C5D6E80;", "text/plain:04A21F3C5D6E80",
+                "https://a.test/?r=http://b.test&id=04A21F3C5D6E80" }, read);
         }
 
         [Fact]

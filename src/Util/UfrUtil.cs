@@ -351,15 +351,16 @@ namespace DRARONIX.Util {
 		/// <param name="url">URL.</param>
 		internal int GetUriIdentifierCode (string url)
 		{
-			// Returns the length of the first code in list order that occurs anywhere in the URL,
-			// so the list order decides which prefix is subtracted. Returns 0 if none occurs.
+			// Returns the length of the longest code the URL starts with, the prefix a URI record
+			// abbreviates. Returns 0 if the URL starts with none.
+			int length = 0;
 			foreach (string uriIdCode in NdefUtil.URIIDENTIFIERCODES) {
 
-				if (url.Contains (uriIdCode)) {
-					return uriIdCode.Length;
+				if (url.StartsWith (uriIdCode, StringComparison.Ordinal) && uriIdCode.Length > length) {
+					length = uriIdCode.Length;
 				}
 			}
-			return 0;
+			return length;
 		}
 
 		/// <summary>
@@ -450,15 +451,19 @@ namespace DRARONIX.Util {
 		}
 
 		/// <summary>
-		/// Determine the position of the mirror value in the complete record (without prefix)
+		/// Determine the position of the mirror value in the plaintext as the payload holds it
+		/// (a URI without its abbreviated prefix, a text with its language code)
 		/// </summary>
 		/// <returns>The mirror position in whole record.</returns>
 		/// <param name="record">Record.</param>
 		internal int GetMirrorPos (NdefRecord record)
 		{
 			string plaintext = GetPlaintextOfTypes (record);
-			int uriIdCodeCount = GetUriIdentifierCode (plaintext);
+			int uriIdCodeCount = 0;
 			int add = 0;
+			if (record.TypeNameFormat == NdefRecord.TypeNameFormatType.NfcRtd && record.Type [0] == 0x55) {
+				uriIdCodeCount = GetUriIdentifierCode (plaintext);
+			}
 			if (record.TypeNameFormat == NdefRecord.TypeNameFormatType.NfcRtd && record.Type [0] == 0x54) {
 				add = 2;
 			}
@@ -1086,8 +1091,12 @@ namespace DRARONIX.Util {
 
 					if (calculatedMirrorPos != -1) {
 						mirrorPos = (uint)calculatedMirrorPos;
-						mirrorPos++; // mirrorPos is the position of the first value in payload that is going to be mirrored.
-						// This value is the first position of the payload counted from 1.
+						// mirrorPos is the position of the first value in payload that is going to be mirrored,
+						// counted from 0. A URI's identifier code or a text's status byte stands before the
+						// plaintext; a MIME or vCard payload has no such byte.
+						if (tempRecord.TypeNameFormat == NdefRecord.TypeNameFormatType.NfcRtd) {
+							mirrorPos++;
+						}
 						// Write mirror hex for value to be mirrored.
 						if (mv == MIRRORING_VARIANT.UID) {
 							uidMirroring = 1;
