@@ -304,6 +304,7 @@ namespace DRARONIX
                     unsafe
                     {
                         status = uFCoder.ReaderList_OpenByIndex(device.index, out var hnd);
+                        device.hnd = hnd;
                     }
                 }
 
