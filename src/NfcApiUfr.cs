@@ -333,7 +333,7 @@ namespace DRARONIX
             // Clearing the flag ends the loop only after the current pass and its sleep. Readers
             // can therefore be closed below while the last pass is still running.
             isPolling = false;
-            if (monitoring.IsBusy == false)
+            if (monitoring.IsBusy)
                 monitoring.CancelAsync();
             // Close Device
             foreach (var device in devices)
