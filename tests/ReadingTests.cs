@@ -44,7 +44,8 @@ namespace DRARONIX.Tests
             var tag = new SimTag(DLOGIC_CARD_TYPE.DL_NTAG_213, Uid);
             foreach (var record in new NdefRecord[] { new NdefUriRecord { Uri = "https://example.com" }, new NdefTextRecord { Text = "Hello" },
                 new NdefVcardRecordBase { Payload = Encoding.UTF8.GetBytes("BEGIN:VCARD") },
-                new NdefRecord { TypeNameFormat = NdefRecord.TypeNameFormatType.Mime, Type = Encoding.UTF8.GetBytes("text/plain"), Payload = new byte[] { 0x41 } } })
+                new NdefRecord { TypeNameFormat = NdefRecord.TypeNameFormatType.Mime, Type = Encoding.UTF8.GetBytes("text/plain"), Payload = new byte[] { 0x41 } },
+                new NdefRecord { TypeNameFormat = NdefRecord.TypeNameFormatType.Mime, Type = Encoding.UTF8.GetBytes("image/png"), Payload = new byte[] { 0x89, 0x50, 0xFF } } })
             {
                 tag.Records.Add(new SimRecord((byte)record.TypeNameFormat, record.Type, new byte[0], record.Payload));
             }
@@ -60,6 +61,7 @@ namespace DRARONIX.Tests
             Assert.Equal("Hello", Assert.IsType<NdefTextRecord>(read.NdefRecords[1]).Text);
             Assert.Equal("BEGIN:VCARD", Encoding.UTF8.GetString(Assert.IsType<NdefVcardRecordBase>(read.NdefRecords[2]).Payload));
             Assert.Equal(("text/plain", "A"), (Encoding.UTF8.GetString(read.NdefRecords[3].Type), Encoding.UTF8.GetString(read.NdefRecords[3].Payload)));
+            Assert.Equal(new byte[] { 0x89, 0x50, 0xFF }, read.NdefRecords[4].Payload);
 
             uFCoder.RemoveTag(reader);
             Assert.True(WaitFor(() => Removed == 1));

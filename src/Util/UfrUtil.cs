@@ -224,9 +224,7 @@ namespace DRARONIX.Util {
 					if (Encoding.UTF8.GetString (lastTagRecordType).Contains ("text/x-vCard")) {
 
 						NdefVcardRecordBase record = new NdefVcardRecordBase ();
-						string payload = Encoding.UTF8.GetString (lastTagRecordPayload, 0, (int)last_len);
-
-						byte[] payloadBytes = Encoding.UTF8.GetBytes (payload);
+						byte[] payloadBytes = lastTagRecordPayload.Take ((int)last_len).ToArray ();
 
 						record.Payload = payloadBytes;
 
@@ -238,9 +236,7 @@ namespace DRARONIX.Util {
 
 						NdefRecord record = new NdefRecord ();
 						record.TypeNameFormat = NdefRecord.TypeNameFormatType.Mime;
-						string payload = Encoding.UTF8.GetString (lastTagRecordPayload, 0, (int)last_len);
-
-						byte[] payloadBytes = Encoding.UTF8.GetBytes (payload);
+						byte[] payloadBytes = lastTagRecordPayload.Take ((int)last_len).ToArray ();
 
 						record.Payload = payloadBytes;
 
