@@ -76,8 +76,7 @@ namespace DRARONIX
                     var wasOpened = false;
 
                     var status = uFCoder.ReaderList_OpenByIndex(i, out var hnd);
-                    if (status == DL_STATUS.UFR_OK ||
-                        status == DL_STATUS.UFR_DEVICE_ALREADY_OPENED)
+                    if (status == DL_STATUS.UFR_OK)
                     {
                         wasOpened = true;
                     }
@@ -136,8 +135,8 @@ namespace DRARONIX
                         LOG.Debug($"Added uFR XL reader to device list");
                     }
 
-                    // A reader that reported "already opened" is closed here as well, not only one
-                    // opened by this loop.
+                    // Only a reader this pass opened is closed. One that reported "already opened",
+                    // such as a monitored reader, stays open.
                     if (wasOpened)
                     {
                         LOG.Debug("Close Reader after Opening");

@@ -63,6 +63,9 @@ namespace DRARONIX.Tests
             Assert.Equal(("text/plain", "A"), (Encoding.UTF8.GetString(read.NdefRecords[3].Type), Encoding.UTF8.GetString(read.NdefRecords[3].Payload)));
             Assert.Equal(new byte[] { 0x89, 0x50, 0xFF }, read.NdefRecords[4].Payload);
 
+            Assert.Single(Api.GetAllReaders());
+            Assert.True(reader.Opened);
+
             uFCoder.RemoveTag(reader);
             Assert.True(WaitFor(() => Removed == 1));
         }
