@@ -1471,18 +1471,18 @@ namespace DRARONIX.Util {
 					throw new NfcWritingException ("Error while writing emulation on ndef ram: " + status.ToString ());
 				}
 
-				/* start emulation */
-				LOG.Debug ("Try to start emulation");
-				// Emulation is started once per record, after that record is written to emulation
-				// RAM.
-				status = uFCoder.TagEmulationStartRam ();
-				if (status != DL_STATUS.UFR_OK) {
-					throw new NfcWritingException ("Error while starting emulation " + status.ToString ());
-				}
-
-				LOG.Info ("Emulation starting successfull");
-
 			}
+
+			/* start emulation */
+			LOG.Debug ("Try to start emulation");
+			// Emulation is started once, after the records are written to emulation RAM. The RAM
+			// holds one record, so the last record written is the one emulated.
+			status = uFCoder.TagEmulationStartRam ();
+			if (status != DL_STATUS.UFR_OK) {
+				throw new NfcWritingException ("Error while starting emulation " + status.ToString ());
+			}
+
+			LOG.Info ("Emulation starting successfull");
 
 		}
 
