@@ -193,7 +193,7 @@ namespace DRARONIX.Util {
 					if (lastTagRecordType [0] == 0x55) {
 						NdefUriRecord record = new NdefUriRecord ();
 						record.Payload = lastTagRecordPayload.Take ((int)last_len).ToArray ();
-						record.Id = lastTagRecordID;
+						record.Id = lastTagRecordID.Take (idLength).ToArray ();
 						tagRecords.Add (record);
 						continue;
 					}//RecordType is TextRecord -->Text Record = 0x54 T
@@ -203,7 +203,7 @@ namespace DRARONIX.Util {
 
 
 						record.Text = Encoding.UTF8.GetString (lastTagRecordPayload, 0, (int)last_len);
-						record.Id = lastTagRecordID;
+						record.Id = lastTagRecordID.Take (idLength).ToArray ();
 
 						// Characters other than tab, CR, LF and printable ASCII are stripped
 						// before NdefUtil converts the text.
@@ -228,7 +228,7 @@ namespace DRARONIX.Util {
 
 						record.Payload = payloadBytes;
 
-						record.Id = lastTagRecordID;
+						record.Id = lastTagRecordID.Take (idLength).ToArray ();
 
 
 						tagRecords.Add (record);
@@ -240,7 +240,7 @@ namespace DRARONIX.Util {
 
 						record.Payload = payloadBytes;
 
-						record.Id = lastTagRecordID;
+						record.Id = lastTagRecordID.Take (idLength).ToArray ();
 
 
 						// The type is cut at the first NUL so the record type does not carry the
