@@ -278,8 +278,8 @@ namespace DRARONIX
 
         /// <summary>
         /// Every device must be an NfcDeviceUfr; the foreach cast throws for any other NfcDevice.
-        /// Devices are opened in list order, and the first one that fails to open throws
-        /// NfcDeviceException before polling starts.
+        /// Devices are opened in list order, and the first one that fails to open closes those
+        /// opened before it and throws NfcDeviceException before polling starts.
         /// </summary>
         public bool StartMonitoring(List<NfcDevice> devices)
         { 
@@ -309,6 +309,8 @@ namespace DRARONIX
 
                 if (status != DL_STATUS.UFR_OK)
                 {
+                    foreach (NfcDeviceUfr opened in devices.TakeWhile(d => d != device))
+                        uFCoder.ReaderClose(opened.hnd);
                     throw new NfcDeviceException("Cannot open the selected reader");
                 }
                 device.Opened=true;

@@ -79,8 +79,6 @@ namespace DRARONIX.Tests
 
             NfcApiUfr.ufrNanoOnlinePort = "/dev/ttyUSB1";
             Assert.Throws<NfcDeviceException>(() => Start(devices));
-            Assert.True(nano.Opened);
-            Assert.True(Api.StopMonitoring(devices));
             Assert.False(nano.Opened);
 
             NfcApiUfr.ufrNanoOnlinePort = "/dev/ttyUSB3";
