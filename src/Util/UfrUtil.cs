@@ -675,7 +675,11 @@ namespace DRARONIX.Util {
 			// bytes of the page are written back as they were.
 			byte[] pack = new byte[4];
 
-			uFCoder.BlockRead_PK (pack, tag_nr_pages, Key_Number, Key);
+			status = uFCoder.BlockRead_PK (pack, tag_nr_pages, Key_Number, Key);
+			if (status != DL_STATUS.UFR_OK) {
+				LOG.Error ("status error while reading password page address");
+				return;
+			}
 			// Write PACK page address
 			pack [3] = 0;
 
