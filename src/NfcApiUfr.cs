@@ -226,20 +226,18 @@ namespace DRARONIX
         {
             DL_STATUS status;
 
-            uint readertype = (uint)type;
-
-            status = uFCoder.GetReaderType(&readertype);
+            status = uFCoder.GetReaderType(type);
 
             if (status == DL_STATUS.UFR_OK)
             {
                 LOG.Trace("Reader Open successfully - which reader is connected?");
-                if (readertype == 3510108194)
+                if (*type == 3510108194)
                 {
                     var device = new NfcDevice("D-Logic uFR Nano", ReaderType.DLogicUfrNano);
                     devices.Add(device);
                     LOG.Debug($"Added uFR Nano reader to device list");
                 }
-                else if (readertype == 3510174242)
+                else if (*type == 3510174242)
                 {
                     var device = new NfcDevice("D-Logic uFR Nano Online", ReaderType.DLogicUfrNanoOnline);
                     devices.Add(device);
@@ -247,7 +245,7 @@ namespace DRARONIX
                 }
                 else
                 {
-                    LOG.Trace("D-Logic reader type incompatible with emulator or unknown. Type: {}", readertype);
+                    LOG.Trace("D-Logic reader type incompatible with emulator or unknown. Type: {}", *type);
                 }
             }
             else
@@ -265,7 +263,7 @@ namespace DRARONIX
         /// A failed list update is reported as zero readers, so GetAllReaders then returns an empty
         /// list instead of an error.
         /// </summary>
-        private unsafe int GetReaderCount()
+        private int GetReaderCount()
         {
             var status = uFCoder.ReaderList_UpdateAndGetCount(out var count);
 
