@@ -48,10 +48,8 @@ namespace DRARONIX.Util {
 		/// <param name="device">NfcDeviceUfr</param>
 		internal unsafe TagType GetTagType (NfcDeviceUfr device)
 		{
-			TagType type = null;
-			DL_STATUS status = DL_STATUS.UFR_OK;
 			byte cardTypeByte = 0;
-			status = uFCoder.GetDlogicCardType (device.hnd, &cardTypeByte);
+			DL_STATUS status = uFCoder.GetDlogicCardType (device.hnd, &cardTypeByte);
 			switch (status) {
 
 			// UFR_NO_CARD falls through to the same handling as UFR_OK. The card type byte then
@@ -108,11 +106,11 @@ namespace DRARONIX.Util {
 			// Any other reader status yields null, and ReadTag then returns null too.
 			default:
 				LOG.Error ("status while reading cardtype not ok");
-				return type;
+				return null;
 			}
 
 
-			return type;
+			return null;
 		}
 
 		/// <summary>
@@ -613,10 +611,8 @@ namespace DRARONIX.Util {
 				LOG.Info ("password length is not correct: length must be 8 characters long");
 				return;
 			}
-			byte[] pwd = Enumerable.Repeat ((byte)0, 4).ToArray ();
-			// The 4-byte array above is replaced. StringToByteArray decides the final length,
-			// which is 4 for 8 characters.
-			pwd = StringToByteArray (password);
+			// StringToByteArray decides the length, which is 4 for 8 characters.
+			byte[] pwd = StringToByteArray (password);
 			SetPassword (TagToLock, pwd, pLevel);
 		}
 
@@ -727,8 +723,7 @@ namespace DRARONIX.Util {
 				LOG.Info ("password length is not correct: length must be 8 characters long");
 				return;
 			}
-			byte[] pwd = Enumerable.Repeat ((byte)0, 4).ToArray ();
-			pwd = StringToByteArray (password);
+			byte[] pwd = StringToByteArray (password);
 			RemovePassword (TagToRemoveLock, pwd, pLevel);
 		}
 
@@ -877,7 +872,7 @@ namespace DRARONIX.Util {
 		/// <param name="hex">Hex.</param>
 		internal static int GetHexVal (char hex)
 		{
-			int val = (int)hex;
+			int val = hex;
 			// Examples: '7' (55) gives 7, 'A' (65) gives 10, and 'a' (97) gives 10.
 			return val - (val < 58 ? 48 : (val < 97 ? 55 : 87));
 		}
@@ -1286,8 +1281,6 @@ namespace DRARONIX.Util {
 
 
 
-				valuePos = plaintextbyte.Length;
-
 
 				//add to url string and add byte-array with 0
 
@@ -1495,9 +1488,8 @@ namespace DRARONIX.Util {
 		/// </summary>
 		public void StopTagEmulator ()
 		{
-			DL_STATUS status = DL_STATUS.UNKNOWN_ERROR;
 			LOG.Debug ("Try to stop emulation");
-			status = uFCoder.TagEmulationStopRam ();
+			DL_STATUS status = uFCoder.TagEmulationStopRam ();
 			if (status != DL_STATUS.UFR_OK) {
 				throw new NfcWritingException ("Error while stopping emulation " + status.ToString ());
 			}
