@@ -155,7 +155,7 @@ namespace DRARONIX.Util {
 			byte[] lastTagRecordID = new byte[256];
 			byte[] lastTagRecordPayload = new byte[1000];//allocate memmory to get the payload (when writing 1000 worked good)
 
-			byte idLength, cardType, tnf;
+			byte idLength, typeLength, tnf;
 			uint last_len;
 			// The count is truncated to a byte. Record indices are 1-based, so the loop runs from
 			// 1 to the count inclusive.
@@ -167,7 +167,7 @@ namespace DRARONIX.Util {
 				Array.Clear (lastTagRecordType, 0, lastTagRecordType.Length);
 				fixed (byte* typePtr = lastTagRecordType, idPtr = lastTagRecordID, payloadPtr = lastTagRecordPayload) {
 					status = uFCoder.read_ndef_record (device.hnd, (byte)CARD_STANDARD.ISO14443_3, rec,
-						&tnf, typePtr, &cardType, idPtr, &idLength,
+						&tnf, typePtr, &typeLength, idPtr, &idLength,
 						payloadPtr, &last_len);
 				}
 
@@ -634,7 +634,7 @@ namespace DRARONIX.Util {
 				return;
 			}
 
-			byte tag_nr_pages = 0;
+			byte page_address = 0;
 			byte Key_Number = (byte)MIFARE_KEY_TYPE.KT_KEY_A; //not used for NTAGs but passed from dll
 			byte[] Key = { 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
 
@@ -646,13 +646,13 @@ namespace DRARONIX.Util {
 
 			// Write new password
 			if (TagToLock.Tag_Type.ChipName == "NTAG213") {
-				tag_nr_pages = 43; // NTAG213 PWD page address
+				page_address = 43; // NTAG213 PWD page address
 			} else if (TagToLock.Tag_Type.ChipName == "NTAG215") {
-				tag_nr_pages = 133; // NTAG215 PWD page address
+				page_address = 133; // NTAG215 PWD page address
 			} else if (TagToLock.Tag_Type.ChipName == "NTAG216") {
-				tag_nr_pages = 229; // NTAG216 PWD page address
+				page_address = 229; // NTAG216 PWD page address
 			}
-			DL_STATUS status = uFCoder.BlockWrite_PK (password, tag_nr_pages, Key_Number, Key); // Write PWD
+			DL_STATUS status = uFCoder.BlockWrite_PK (password, page_address, Key_Number, Key); // Write PWD
 
 			if (status != DL_STATUS.UFR_OK) {
 				LOG.Error ("status while writing the password not ok");
@@ -661,17 +661,17 @@ namespace DRARONIX.Util {
 
 			// Get PACK page address
 			if (TagToLock.Tag_Type.ChipName == "NTAG213") {
-				tag_nr_pages = 41;// NTAG213 PACK - 2 page address
+				page_address = 41;// NTAG213 PACK - 2 page address
 			} else if (TagToLock.Tag_Type.ChipName == "NTAG215") {
-				tag_nr_pages = 131; // NTAG215 PACK - 2 page address
+				page_address = 131; // NTAG215 PACK - 2 page address
 			} else if (TagToLock.Tag_Type.ChipName == "NTAG216") {
-				tag_nr_pages = 227; // NTAG216 PACK - 2 page address
+				page_address = 227; // NTAG216 PACK - 2 page address
 			}
 			// PACK and AUTH0 pages are read first so that only one byte changes and the other
 			// bytes of the page are written back as they were.
 			byte[] pack = new byte[4];
 
-			status = uFCoder.BlockRead_PK (pack, tag_nr_pages, Key_Number, Key);
+			status = uFCoder.BlockRead_PK (pack, page_address, Key_Number, Key);
 			if (status != DL_STATUS.UFR_OK) {
 				LOG.Error ("status error while reading password page address");
 				return;
@@ -679,7 +679,7 @@ namespace DRARONIX.Util {
 			// Write PACK page address
 			pack [3] = 0;
 
-			status = uFCoder.BlockWrite_PK (pack, tag_nr_pages, Key_Number, Key);
+			status = uFCoder.BlockWrite_PK (pack, page_address, Key_Number, Key);
 			if (status != DL_STATUS.UFR_OK) {
 				LOG.Error ("status error while setting password page address");
 				return;
@@ -687,14 +687,14 @@ namespace DRARONIX.Util {
 
 			// Get AUTH0 page address
 			if (TagToLock.Tag_Type.ChipName == "NTAG213") {
-				tag_nr_pages = 42;// NTAG213 AUTH0 - 2 page address
+				page_address = 42;// NTAG213 AUTH0 - 2 page address
 			} else if (TagToLock.Tag_Type.ChipName == "NTAG215") {
-				tag_nr_pages = 132; // NTAG215 ATUH0 - 2 page address
+				page_address = 132; // NTAG215 ATUH0 - 2 page address
 			} else if (TagToLock.Tag_Type.ChipName == "NTAG216") {
-				tag_nr_pages = 228; // NTAG216 AUTH0 - 2 page address
+				page_address = 228; // NTAG216 AUTH0 - 2 page address
 			}
 			byte[] auth0 = new byte[4];
-			status = uFCoder.BlockRead_PK (auth0, tag_nr_pages, Key_Number, Key);
+			status = uFCoder.BlockRead_PK (auth0, page_address, Key_Number, Key);
 			if (status != DL_STATUS.UFR_OK) {
 				LOG.Error ("status error while reading password authentication level");
 				return;
@@ -702,7 +702,7 @@ namespace DRARONIX.Util {
 			// Write AUTH0 page address
 			auth0 [0] = (byte)pLevel;
 
-			status = uFCoder.BlockWrite_PK (auth0, tag_nr_pages, Key_Number, Key);
+			status = uFCoder.BlockWrite_PK (auth0, page_address, Key_Number, Key);
 			if (status != DL_STATUS.UFR_OK) {
 				LOG.Error ("status error while removing password authentication level");
 				LOG.Info ("Feature read-write protection experimental");
@@ -745,7 +745,7 @@ namespace DRARONIX.Util {
 				return;
 			}
 
-			byte tag_nr_pages = 0;
+			byte page_address = 0;
 			// For removal the tag is authenticated with the current password, passed as key B.
 			const byte Key_Number = (byte)MIFARE_KEY_TYPE.KT_KEY_B;
 
@@ -758,14 +758,14 @@ namespace DRARONIX.Util {
 			System.Buffer.BlockCopy (pwd, 0, pwd_tmp, 0, 4);
 
 			if (TagToRemoveLock.Tag_Type.ChipName == "NTAG213") {
-				tag_nr_pages = 43; // NTAG213 PWD page address
+				page_address = 43; // NTAG213 PWD page address
 			} else if (TagToRemoveLock.Tag_Type.ChipName == "NTAG215") {
-				tag_nr_pages = 133; // NTAG215 PWD page address
+				page_address = 133; // NTAG215 PWD page address
 			} else if (TagToRemoveLock.Tag_Type.ChipName == "NTAG216") {
-				tag_nr_pages = 229; // NTAG216 PWD page address
+				page_address = 229; // NTAG216 PWD page address
 			}
 			// Write new password - passwords are already stored in the authentication buffer
-			DL_STATUS status = uFCoder.BlockWrite_PK (pw, tag_nr_pages, Key_Number, pwd_tmp);
+			DL_STATUS status = uFCoder.BlockWrite_PK (pw, page_address, Key_Number, pwd_tmp);
 
 			if (status != DL_STATUS.UFR_OK) {
 				LOG.Error ("status while removing the password not ok");
@@ -776,15 +776,15 @@ namespace DRARONIX.Util {
 
 
 			if (TagToRemoveLock.Tag_Type.ChipName == "NTAG213") {
-				tag_nr_pages = 41; // NTAG213 PACK - 2 page address
+				page_address = 41; // NTAG213 PACK - 2 page address
 			} else if (TagToRemoveLock.Tag_Type.ChipName == "NTAG215") {
-				tag_nr_pages = 131; // NTAG215 PACK - 2 page address
+				page_address = 131; // NTAG215 PACK - 2 page address
 			} else if (TagToRemoveLock.Tag_Type.ChipName == "NTAG216") {
-				tag_nr_pages = 227; // NTAG216 PACK - 2 page address
+				page_address = 227; // NTAG216 PACK - 2 page address
 			}
 			byte[] pack = new byte[4];
 			// Get PACK page address
-			status = uFCoder.BlockRead_PK (pack, tag_nr_pages, Key_Number, pwd_tmp);
+			status = uFCoder.BlockRead_PK (pack, page_address, Key_Number, pwd_tmp);
 
 			if (status != DL_STATUS.UFR_OK) {
 				LOG.Error ("status error while reading password page address");
@@ -792,7 +792,7 @@ namespace DRARONIX.Util {
 			}
 			// Restore default PACK page address
 			pack [3] = 0xFF; // Restore default value
-			status = uFCoder.BlockWrite_PK (pack, tag_nr_pages, Key_Number, pwd_tmp);
+			status = uFCoder.BlockWrite_PK (pack, page_address, Key_Number, pwd_tmp);
 			if (status != DL_STATUS.UFR_OK) {
 				LOG.Error ("status error while removing password page address");
 				return;
@@ -800,15 +800,15 @@ namespace DRARONIX.Util {
 
 
 			if (TagToRemoveLock.Tag_Type.ChipName == "NTAG213") {
-				tag_nr_pages = 42; // NTAG213 AUTH0 - 2 page address
+				page_address = 42; // NTAG213 AUTH0 - 2 page address
 			} else if (TagToRemoveLock.Tag_Type.ChipName == "NTAG215") {
-				tag_nr_pages = 132; // NTAG215 ATUH0 - 2 page address
+				page_address = 132; // NTAG215 ATUH0 - 2 page address
 			} else if (TagToRemoveLock.Tag_Type.ChipName == "NTAG216") {
-				tag_nr_pages = 228; // NTAG216 AUTH0 - 2 page address
+				page_address = 228; // NTAG216 AUTH0 - 2 page address
 			}
 			// Get AUTH0 page address
 			byte[] auth0 = new byte[4];
-			status = uFCoder.BlockRead_PK (auth0, tag_nr_pages, Key_Number, pwd_tmp);
+			status = uFCoder.BlockRead_PK (auth0, page_address, Key_Number, pwd_tmp);
 
 			if (status != DL_STATUS.UFR_OK) {
 				LOG.Error ("status error while reading password authentication level");
@@ -817,7 +817,7 @@ namespace DRARONIX.Util {
 			// Restore default AUTH0 page address
 			auth0 [0] = (byte)pLevel;
 
-			status = uFCoder.BlockWrite_PK (auth0, tag_nr_pages, Key_Number, pwd_tmp);
+			status = uFCoder.BlockWrite_PK (auth0, page_address, Key_Number, pwd_tmp);
 			if (status != DL_STATUS.UFR_OK) {
 				LOG.Error ("status error while removing password authentication level");
 				LOG.Info ("Feature read-write protection experimental");
@@ -1530,13 +1530,13 @@ namespace DRARONIX.Util {
 			}
 			else
 			{
-				UIntPtr readerType;
+				UIntPtr hnd;
 				// Every element is cast to NfcDeviceUfr, so another NfcDevice subtype in the list
 				// throws InvalidCastException.
 				foreach (NfcDeviceUfr device in devices)
 				{
 
-					var status = uFCoder.ReaderList_OpenByIndex(device.index, &readerType);
+					var status = uFCoder.ReaderList_OpenByIndex(device.index, &hnd);
 					if (status == DL_STATUS.UFR_OK)
 					{
 						// Opened is set only on success. Failed readers keep their previous flag.
